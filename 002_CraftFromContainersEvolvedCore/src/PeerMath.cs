@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+
+namespace CraftFromContainersEvolved.Core
+{
+    /// <summary>
+    /// Pure peer-claim check.
+    /// </summary>
+    public static class PeerClaim
+    {
+        /// <summary>A claim is valid only when both IDs are non-zero and the
+        /// claimed ID matches the actual one.</summary>
+        public static bool IsValid(long claimedPlayerId, long actualPlayerId)
+        {
+            // Zero is treated as an unknown identity, so two zero IDs never validate even though
+            // they are equal.
+            return claimedPlayerId != 0 && actualPlayerId != 0
+                                        && claimedPlayerId == actualPlayerId;
+        }
+    }
+
+    /// <summary>
+    /// Pure stack arithmetic. "Usable" stack counting: with leaveOne, the last item
+    /// is not counted as usable because one item must stay in the stack.
+    /// </summary>
+    public static class StackMath
+    {
+        public static int UsableStackCount(int stackSize, bool leaveOne)
+        {
+            // Zero or negative stacks contribute nothing, so leaveOne never yields a negative
+            // count.
+            if (stackSize <= 0) return 0;
+            // Example: a stack of 5 gives 4 with leaveOne, 5 without; a stack of 1 gives 0 with
+            // leaveOne.
+            return leaveOne ? stackSize - 1 : stackSize;
+        }
+
+        public static int CountUsable(IReadOnlyList<int> stackSizes, bool leaveOne)
+        {
+            // A null list counts as empty.
+            if (stackSizes == null) return 0;
+            int total = 0;
+            for (int i = 0; i < stackSizes.Count; i++)
+                total += UsableStackCount(stackSizes[i], leaveOne);
+            return total;
+        }
+    }
+}

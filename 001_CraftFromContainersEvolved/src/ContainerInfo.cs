@@ -26,7 +26,7 @@ namespace CraftFromContainersEvolved
             return new ContainerInfo
             {
                 IsContainer = true,
-                Privacy = container.m_privacy,
+                Privacy = (Core.ContainerPrivacy)container.m_privacy,
                 CheckGuardStone = container.m_checkGuardStone,
                 Name = go.name ?? string.Empty,
                 IsShip = go.GetComponentInParent<Ship>() != null,

@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using CraftFromContainersEvolved.Core;
 
 namespace CraftFromContainersEvolved
@@ -213,7 +211,7 @@ namespace CraftFromContainersEvolved
         /// Defaults here are what a parsed or new policy holds before config or payload values are
         /// applied.
         /// </summary>
-        internal AccessMode Mode = AccessMode.Everywhere;
+        internal AccessMode Mode = AccessMode.OwnerStrict;
         internal float Range = 10f;
         internal bool IncludeWardPermitted = true;
         internal bool EnforceModeOnWrites = true;
@@ -279,11 +277,11 @@ namespace CraftFromContainersEvolved
                 return false;
 
             // Out-of-range modes are clamped rather than rejected, so an unknown higher value maps
-            // to Everywhere.
+            // to OwnerStrict.
             if (mode < 0)
                 mode = 0;
-            else if (mode > (int)AccessMode.Everywhere)
-                mode = (int)AccessMode.Everywhere;
+            else if (mode > (int)AccessMode.OwnerStrict)
+                mode = (int)AccessMode.OwnerStrict;
 
             float range = 10f;
             // A failed float parse sets range to 0, which EffectiveRange treats as no server

@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace CraftFromContainersEvolved
 {
@@ -795,7 +794,7 @@ namespace CraftFromContainersEvolved
             {
                 // Removes only this plugin's patches, leaving other mods' Harmony patches on the
                 // same methods.
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
                 _harmony = null;
             }
             Instance = null;

@@ -35,7 +35,10 @@ namespace CraftFromContainersEvolved.Core
         OpenAccessDenied,
         NotOwner,
         NoCreator,
-        WardDenied
+        WardDenied,
+        InvalidContainer,
+        UnknownSender,
+        InvalidSender
     }
 
     /// <summary>Immutable allow/deny result of an access-policy evaluation.</summary>

@@ -785,6 +785,9 @@ namespace CraftFromContainersEvolved
 
         private void Update()
         {
+            // The world's ZRoutedRpc appears after Awake, and a dedicated server spawns no player
+            // to register through; Init registers once per instance.
+            ServerPolicySync.Init();
             ServerPolicySync.Tick();
         }
 

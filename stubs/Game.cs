@@ -72,6 +72,14 @@ public class Inventory
         }
     }
 
+    /// <summary>Removes up to amount from this stack.</summary>
+    public void RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        item.m_stack -= Math.Min(amount, item.m_stack);
+        if (item.m_stack <= 0)
+            m_inventory.Remove(item);
+    }
+
     /// <summary>Moves up to amount of the source stack into a new stack here; x and y are grid slots, unused.</summary>
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {

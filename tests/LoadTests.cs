@@ -26,5 +26,25 @@ namespace CraftFromContainersEvolved.Tests
             Object.Destroy(Loader);
             Assert.False(player.HaveRequirementItems(recipe, false, 1, 1));
         }
+
+        [Fact]
+        public void Settings_ChangedWhileRunning_ApplyAtOnce()
+        {
+            Load();
+
+            ModConfig.ContainerAvailableColor.Value = "#00FF00";
+            Assert.Equal(new Color(0f, 1f, 0f, 1f), ModConfig.AvailableColor);
+            ModConfig.InsufficientColor.Value = "0000FF80";
+            Assert.Equal(new Color(0f, 0f, 1f, 128f / 255f), ModConfig.MissingColor);
+            ModConfig.InsufficientColor.Value = "red";
+            Assert.Equal(new Color(1f, 0.25f, 0.25f, 1f), ModConfig.MissingColor);
+
+            ModConfig.StationIgnoreTypes.Value = "a,,b ";
+            Assert.True(ModConfig.IsStationTypeIgnored("A"));
+            Assert.True(ModConfig.IsStationTypeIgnored("b"));
+            Assert.False(ModConfig.IsStationTypeIgnored(""));
+            ModConfig.StationIgnoreTypes.Value = "";
+            Assert.False(ModConfig.IsStationTypeIgnored("a"));
+        }
     }
 }

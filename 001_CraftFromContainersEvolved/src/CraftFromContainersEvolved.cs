@@ -575,7 +575,7 @@ namespace CraftFromContainersEvolved
                 {
                     // Example: need 10, inventory gives 4, containers are asked for 6; if they
                     // give 5, 1 remains and is warned about.
-                    remaining -= InventoryUtil.ConsumeFromContainers(containers, itemName, itemQuality, remaining);
+                    remaining -= InventoryUtil.ConsumeFromContainers(containers, itemName, itemQuality, remaining, ModConfig.LeaveOne.Value);
                 }
                 if (remaining > 0)
                 {

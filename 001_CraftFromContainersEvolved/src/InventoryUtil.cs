@@ -110,13 +110,15 @@ namespace CraftFromContainersEvolved
 
         /// <summary>
         /// Containers are drained in list order, which is nearest first when PullByDistance sorts
-        /// them. Returns the total taken, which may be less than amount.
+        /// them. With leaveOne set, one item stays in every stack. Returns the total taken, which
+        /// may be less than amount.
         /// </summary>
         internal static int ConsumeFromContainers(
             IReadOnlyList<Container> containers,
             string sharedName,
             int quality,
-            int amount)
+            int amount,
+            bool leaveOne)
         {
             int remaining = amount;
             for (int i = 0; i < containers.Count && remaining > 0; i++)
@@ -125,7 +127,27 @@ namespace CraftFromContainersEvolved
                 if (container == null)
                     continue;
 
-                remaining -= Consume(container.GetInventory(), sharedName, quality, remaining);
+                Inventory inventory = container.GetInventory();
+                if (!leaveOne || inventory == null)
+                {
+                    remaining -= Consume(inventory, sharedName, quality, remaining);
+                    continue;
+                }
+
+                StackBuffer.Clear();
+                inventory.GetAllItems(sharedName, StackBuffer);
+                for (int itemIndex = 0; itemIndex < StackBuffer.Count && remaining > 0; itemIndex++)
+                {
+                    ItemDrop.ItemData item = StackBuffer[itemIndex];
+                    if ((quality >= 0 && item.m_quality != quality) || item.m_worldLevel < Game.m_worldLevel)
+                        continue;
+                    // As in MoveFromContainers, a stack of 1 gives take 0 and is skipped.
+                    int take = Math.Min(item.m_stack - 1, remaining);
+                    if (take <= 0)
+                        continue;
+                    inventory.RemoveItem(item, take);
+                    remaining -= take;
+                }
             }
 
             return amount - remaining;

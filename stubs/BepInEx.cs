@@ -44,15 +44,15 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string m_sourceName;
 
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            m_sourceName = sourceName;
         }
 
-        public void LogInfo(object data) => Console.WriteLine("[Info: " + SourceName + "] " + data);
-        public void LogWarning(object data) => Console.WriteLine("[Warning: " + SourceName + "] " + data);
+        public void LogInfo(object data) => Console.WriteLine("[Info: " + m_sourceName + "] " + data);
+        public void LogWarning(object data) => Console.WriteLine("[Warning: " + m_sourceName + "] " + data);
     }
 }
 

@@ -436,6 +436,15 @@ internal static class StationInput
         }
         return null;
     }
+
+    /// <summary>Adds one fuel item of the user's when there is room; false when full or the user holds none.</summary>
+    internal static bool AddFuel(Humanoid user, ItemDrop fuelItem, ref float fuel, float maxFuel)
+    {
+        if (fuel >= maxFuel || TakeOne(user, name => name == fuelItem.m_itemData.m_shared.m_name) == null)
+            return false;
+        fuel += 1f;
+        return true;
+    }
 }
 
 public class Smelter : MonoBehaviour
@@ -461,13 +470,7 @@ public class Smelter : MonoBehaviour
         return true;
     }
 
-    public bool OnAddFuel(Humanoid user)
-    {
-        if (GetFuel() >= m_maxFuel || StationInput.TakeOne(user, name => name == m_fuelItem.m_itemData.m_shared.m_name) == null)
-            return false;
-        m_fuel += 1f;
-        return true;
-    }
+    public bool OnAddFuel(Humanoid user) => StationInput.AddFuel(user, m_fuelItem, ref m_fuel, m_maxFuel);
 }
 
 public class CookingStation : MonoBehaviour
@@ -504,13 +507,7 @@ public class CookingStation : MonoBehaviour
         return true;
     }
 
-    public bool OnAddFuelSwitch(Humanoid user)
-    {
-        if (GetFuel() >= m_maxFuel || StationInput.TakeOne(user, name => name == m_fuelItem.m_itemData.m_shared.m_name) == null)
-            return false;
-        m_fuel += 1f;
-        return true;
-    }
+    public bool OnAddFuelSwitch(Humanoid user) => StationInput.AddFuel(user, m_fuelItem, ref m_fuel, m_maxFuel);
 }
 
 /// <summary>Its fuel is kept in its ZDO, as the plug-in reads it.</summary>
@@ -526,10 +523,9 @@ public class Fireplace : MonoBehaviour
     {
         ZDO zdo = GetComponent<ZNetView>().GetZDO();
         float fuel = zdo.GetFloat(ZDOVars.s_fuel, 0f);
-        if (!m_canRefill || m_infiniteFuel || fuel >= m_maxFuel
-            || StationInput.TakeOne(user, name => name == m_fuelItem.m_itemData.m_shared.m_name) == null)
+        if (!m_canRefill || m_infiniteFuel || !StationInput.AddFuel(user, m_fuelItem, ref fuel, m_maxFuel))
             return false;
-        zdo.Set(ZDOVars.s_fuel, fuel + 1f);
+        zdo.Set(ZDOVars.s_fuel, fuel);
         return true;
     }
 }

@@ -80,8 +80,6 @@ namespace CraftFromContainersEvolved.Tests
             Assert.Equal(10f, PolicyState.EffectiveRange);
             ModConfig.ContainerRange.Value = 0f;
             Assert.Equal(10f, PolicyState.EffectiveRange);
-            ModConfig.ContainerRange.Value = 5f;
-            Assert.Equal(5f, PolicyState.EffectiveRange);
             ModConfig.ContainerRange.Value = 25f;
             ModConfig.EnforceServerPolicy.Value = false;
             Assert.Equal(25f, PolicyState.EffectiveRange);

@@ -56,7 +56,9 @@ namespace CraftFromContainersEvolved.Tests
             ZNetScene.instance = null;
             PolicyState.Server = null;
             ContainerScanner.Invalidate();
-            File.Delete(ConfigPath);
+            // A test that never loads the plug-in leaves no config folder behind.
+            if (File.Exists(ConfigPath))
+                File.Delete(ConfigPath);
             Console.SetOut(m_console);
         }
 

@@ -3,22 +3,6 @@ using System.Collections.Generic;
 namespace CraftFromContainersEvolved.Core
 {
     /// <summary>
-    /// Pure peer-claim check.
-    /// </summary>
-    public static class PeerClaim
-    {
-        /// <summary>A claim is valid only when both IDs are non-zero and the
-        /// claimed ID matches the actual one.</summary>
-        public static bool IsValid(long claimedPlayerId, long actualPlayerId)
-        {
-            // Zero is treated as an unknown identity, so two zero IDs never validate even though
-            // they are equal.
-            return claimedPlayerId != 0 && actualPlayerId != 0
-                                        && claimedPlayerId == actualPlayerId;
-        }
-    }
-
-    /// <summary>
     /// Pure stack arithmetic. "Usable" stack counting: with leaveOne, the last item
     /// is not counted as usable because one item must stay in the stack.
     /// </summary>

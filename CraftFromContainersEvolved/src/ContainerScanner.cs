@@ -21,7 +21,7 @@ namespace CraftFromContainersEvolved
         /// Starts near int.MinValue so the frame-age test always forces a refresh before the first
         /// scan.
         /// </summary>
-        private static int _cacheFrame = -2147483647;
+        private static int _cacheFrame = int.MinValue + 1;
         private static Vector3 _sortCenter;
         private static bool _cacheValid;
 
@@ -93,7 +93,7 @@ namespace CraftFromContainersEvolved
         {
             _cacheValid = false;
             _cacheRegistryCount = -1;
-            _cacheFrame = -2147483647;
+            _cacheFrame = int.MinValue + 1;
         }
 
         private static int CompareByDistance(Container a, Container b)

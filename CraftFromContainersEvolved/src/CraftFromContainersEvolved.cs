@@ -154,7 +154,7 @@ namespace CraftFromContainersEvolved
         private static ZDO GetZdo(Container container)
         {
             ZNetView view = container.GetComponent<ZNetView>();
-            return view != null ? view.GetZDO() : (ZDO)null;
+            return view != null ? view.GetZDO() : null;
         }
     }
     internal static class ServerNotifications
@@ -336,10 +336,9 @@ namespace CraftFromContainersEvolved
             // culture.
             text.text = string.Format(CultureInfo.InvariantCulture, ModConfig.ResourceCostString.Value, totalCount, needed);
 
-            bool noCostActive = IsNoCostActive();
             // With no-cost global keys nothing is consumed, so the shortfall colors would mislead;
             // the text stays white.
-            if (noCostActive)
+            if (IsNoCostActive())
             {
                 text.color = Color.white;
                 return;
